@@ -15,11 +15,9 @@ namespace Brarovo.Common.DeliveryRestrictions.Restrictions
         [NotNull]
         public static string ToShortLogString([NotNull] this DeliveryCheckRestrictionsRequest request)
         {
-            // The first two fields are joined with no separator between them, so DeliveryId and
-            // OrderId run together in the output.
             return
-                $"{nameof(request.DeliveryId)} : {request.DeliveryId}" +
-                $"{nameof(request.OrderId)} : {request.OrderId}" +
+                $"{nameof(request.DeliveryId)} : {request.DeliveryId}, " +
+                $"{nameof(request.OrderId)} : {request.OrderId}, " +
                 $"{(nameof(request.DeliveryTerminalId))}: {request.DeliveryTerminalId}, " +
                 $"{nameof(request.DisableCheckRestrictions)}: {request.DisableCheckRestrictions}, " +
                 $"{nameof(request.OverrideTerminalDeliveryDurationInMinutes)}: {request.OverrideTerminalDeliveryDurationInMinutes}, " +

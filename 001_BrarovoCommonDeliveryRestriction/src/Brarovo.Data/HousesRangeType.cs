@@ -1,0 +1,10 @@
+namespace Brarovo.Data
+{
+    public enum HousesRangeType
+    {
+        SPECIFIC_NUMBERS,
+        ALL,
+        EVEN,
+        ODD
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brarovo.Data
+{
+    public interface IDeliveryExternalAssignationService
+    {
+        bool IsEnabled();
+
+        AssignationResponse AssignDeliveryToTerminal(AssignationRequest request);
+    }
+}
