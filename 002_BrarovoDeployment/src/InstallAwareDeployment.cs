@@ -38,11 +38,11 @@ namespace Brarovo.Deployment
             /// </summary>
             public static readonly ComponentDefinition Agent = DefinePlainComponent(RmsComponentId.Agent, "Front.Net");
             /// <summary>
-            /// The subfolder is null, so Path.Combine yields the MSI InstallLocation itself.
+            /// The subfolder is empty, so Path.Combine yields the MSI InstallLocation itself.
             /// </summary>
             public static readonly ComponentDefinition FineReaderEngine = DefineExecutableComponent(
                 CommonComponentId.FineReaderEngine, UpgradeCodeGuid.FineReaderEngine, 
-                null, @"Software\Brarovo\FineReaderEngine", "Engine80LicenseManager.exe");
+                string.Empty, @"Software\Brarovo\FineReaderEngine", "Engine80LicenseManager.exe");
 
             private static ComponentDefinition DefinePlainComponent(ProductComponentIdentity id, string subfolder)
             {
