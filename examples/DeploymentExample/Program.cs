@@ -1,11 +1,17 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Brarovo.Deployment;
+using Brarovo.Deployment.Update;
+using Brarovo.Deployment.Update.Configuration;
 using Brarovo.Framework.Common.Office;
+using Brarovo.Front.Common.Dependency;
 
 namespace DeploymentExample
 {
     /// <summary>
-    /// Usage: DeploymentExample.exe detect
+    /// Usage: DeploymentExample.exe detect | update server-url current-version
     /// </summary>
     internal static class Program
     {
@@ -16,8 +22,10 @@ namespace DeploymentExample
                 case "detect":
                     Detect();
                     return 0;
+                case "update" when args.Length == 3:
+                    return UpdateAsync(new Uri(args[1]), Version.Parse(args[2])).GetAwaiter().GetResult();
                 default:
-                    Console.Error.WriteLine("Usage: DeploymentExample.exe detect");
+                    Console.Error.WriteLine("Usage: DeploymentExample.exe detect | update server-url current-version");
                     return 2;
             }
         }
@@ -49,6 +57,30 @@ namespace DeploymentExample
             };
             foreach (var (name, value) in found)
                 Console.WriteLine(name + ": " + value);
+        }
+
+        private static async Task<int> UpdateAsync(Uri server, Version currentVersion)
+        {
+            var updater = new Updater(RmsComponentType.Unknown, Path.Combine(Path.GetTempPath(), "brarovo-updates"));
+            updater.UpdaterStatusChanged += (sender, e) => Console.WriteLine("Status: " + e.Status);
+            updater.UpdaterProgressChanged += (sender, e) =>
+                Console.WriteLine($"Downloaded {e.ProgressInfo.TotalBytesDownloaded} of {e.ProgressInfo.TotalBytesToDownload} bytes");
+            var context = new DeploymentUpdateContext(currentVersion, server);
+
+            var release = (await updater.GetUpdateInfoAsync(context)).ApplicableUpdates.LastOrDefault();
+            if (release == null)
+            {
+                Console.WriteLine("No update newer than " + currentVersion);
+                return 0;
+            }
+            Console.WriteLine($"Update {release.Version}: {string.Join(", ", release.Content.Values)}");
+            await updater.EnsureUpdateOnStorage(context, release);
+            if (updater.IsUpdateReady(release))
+                await updater.ApplyAsync(context, release);
+            Console.WriteLine(updater.InternalError == null
+                                  ? "Installer started from " + updater.GetTargetDirectory(release.Version)
+                                  : "Update failed: " + updater.InternalError.Message);
+            return updater.InternalError == null ? 0 : 1;
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Brarovo.Deployment.Update.Configuration;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Deployment.Install;
 
@@ -89,7 +90,7 @@ namespace Brarovo.Deployment.Update
 
 			if (commonParts.Count == 1)
 			{
-				return locations.Select(uri => (uri, uri.LocalPath));
+				return locations.Select(uri => (uri, uri.LocalPath.TrimStart(delimiters)));
 			}
 
 			commonParts.RemoveAt(commonParts.Count - 1);

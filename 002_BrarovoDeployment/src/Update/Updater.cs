@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
+using Brarovo.Deployment.Update.Configuration;
 using Brarovo.Deployment.Update.Service;
 using Brarovo.Front.Common.Dependency;
 using Brarovo.Framework.Common;
