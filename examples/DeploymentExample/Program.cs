@@ -11,10 +11,11 @@ using Brarovo.Front.Common.Dependency;
 namespace DeploymentExample
 {
     /// <summary>
-    /// Usage: DeploymentExample.exe detect | update server-url current-version
+    /// Usage: DeploymentExample.exe detect | update server-url current-version | logon product-name
     /// </summary>
     internal static class Program
     {
+        [STAThread]
         private static int Main(string[] args)
         {
             switch (args.Length > 0 ? args[0] : null)
@@ -24,8 +25,10 @@ namespace DeploymentExample
                     return 0;
                 case "update" when args.Length == 3:
                     return UpdateAsync(new Uri(args[1]), Version.Parse(args[2])).GetAwaiter().GetResult();
+                case "logon" when args.Length == 2:
+                    return Logon(args[1]);
                 default:
-                    Console.Error.WriteLine("Usage: DeploymentExample.exe detect | update server-url current-version");
+                    Console.Error.WriteLine("Usage: DeploymentExample.exe detect | update server-url current-version | logon product-name");
                     return 2;
             }
         }
@@ -57,6 +60,20 @@ namespace DeploymentExample
             };
             foreach (var (name, value) in found)
                 Console.WriteLine(name + ": " + value);
+        }
+
+        private static int Logon(string productName)
+        {
+            var logon = new LogonAsAdmin();
+            if (!logon.Logon(productName))
+            {
+                Console.WriteLine("Logon cancelled");
+                return 1;
+            }
+            Console.WriteLine(logon.LogonAsAnotherUser
+                                  ? $"Logged on as the administrator {logon.Domain}\\{logon.User}"
+                                  : "The current user is an administrator");
+            return 0;
         }
 
         private static async Task<int> UpdateAsync(Uri server, Version currentVersion)
