@@ -72,6 +72,8 @@ namespace Brarovo.Tests
             restrictions.UseSameMinSum = true;
             restrictions.DefaultMinSum = 1000;
             Assert.Equal("The order sum is less than the minimum of 1000.", CommonDeliveryRestrictionService.CheckIfDeliveryAllowed(Order(restrictions)).Error);
+            restrictions.DefaultMinSum = null;
+            Assert.True(CommonDeliveryRestrictionService.CheckIfDeliveryAllowed(Order(restrictions)).Allow);
 
             restrictions.UseSameMinSum = false;
             restrictions.UseSameWorkTimeInterval = true;
@@ -291,6 +293,7 @@ namespace Brarovo.Tests
             Assert.True(restrictions.FitToDate(item, Monday.AddDays(1).AddMinutes(30), 60).Allow);
             Assert.False(restrictions.CheckMinSum(item, 400, true, 60).Allow);
             Assert.True(restrictions.CheckMinSum(item, 400, false, 60).Allow);
+            Assert.True(restrictions.CheckMinSum(new Item { MinSum = null }, 400, true, 60).Allow);
 
             Assert.True(item.Restrict(Department, null));
             Assert.True(item.Restrict(Department, North));

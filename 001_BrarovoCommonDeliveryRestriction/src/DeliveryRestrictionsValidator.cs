@@ -128,17 +128,16 @@ namespace Brarovo.Common.DeliveryRestrictions
             }
             if (restrictions.UseSameMinSum)
             {
-                // A null DefaultMinSum makes the comparison false, so the order is rejected, and
-                // the message shows 0.
-                return checkedSum >= restrictions.DefaultMinSum
+                // A null DefaultMinSum counts as a minimum of 0.
+                return checkedSum >= restrictions.DefaultMinSum.GetValueOrDefault()
                     ? CheckConditionResult.CreateAllow()
                     : CheckConditionResult.Reject(
                         string.Format(Resources.SumIsLessThenMinimum, restrictions.DefaultMinSum.GetValueOrDefault()),
                         deliveryDurationInMinutes);
             }
 
-            // With no item, any sum is allowed. A null item.MinSum rejects the order the same way.
-            return item == null || checkedSum >= item.MinSum
+            // With no item, any sum is allowed. A null item.MinSum counts as 0 the same way.
+            return item == null || checkedSum >= item.MinSum.GetValueOrDefault()
                 ? CheckConditionResult.CreateAllow()
                 : CheckConditionResult.Reject(string.Format(Resources.SumIsLessThenMinimum, item.MinSum.GetValueOrDefault()),
                     deliveryDurationInMinutes);

@@ -167,9 +167,8 @@ namespace Brarovo.Deployment
             {
                 if (pReturnedString != IntPtr.Zero) Marshal.FreeCoTaskMem(pReturnedString);
             }
-            // A file with no sections leaves the string empty, and Split then returns one empty
-            // string. The caller then adds a section named "" and looks up keys for it.
-            return sectionStrings.Split(SectionSplitter);
+            // A file with no sections leaves the string empty, and Split then returns no names.
+            return sectionStrings.Split(new[] { SectionSplitter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
@@ -193,9 +192,8 @@ namespace Brarovo.Deployment
             {
                 if (pReturnedString != IntPtr.Zero) Marshal.FreeCoTaskMem(pReturnedString);
             }
-            // Like the section list, an empty section yields one empty key name, which is then
-            // read as a key.
-            return keyStrings.Split(SectionSplitter);
+            // Like the section list, an empty section yields no key names.
+            return keyStrings.Split(new[] { SectionSplitter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>

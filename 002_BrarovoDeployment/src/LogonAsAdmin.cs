@@ -104,6 +104,7 @@ namespace Brarovo.Deployment
                                 LogonAsAnotherUser = true;
                                 return true;
                             }
+                            dialog.Flags |= WinApi.CredUiFlags.IncorrectPassword;
                             break;
 
                         case DialogResult.Cancel:
@@ -122,10 +123,10 @@ namespace Brarovo.Deployment
 
         private static UserCredentialsDialog CreateCredentialsDialog(bool useOnScreenKEyboard, string productName)
         {
-            // IncorrectPassword is set from the start, so the dialog shows its wrong-password
-            // state on every showing.
+            // IncorrectPassword is set only after a failed try, so the first showing has no
+            // wrong-password state.
             return new UserCredentialsDialog {
-                Flags = WinApi.CredUiFlags.Generic | WinApi.CredUiFlags.ValidateUsername | WinApi.CredUiFlags.Persist | WinApi.CredUiFlags.IncorrectPassword,
+                Flags = WinApi.CredUiFlags.Generic | WinApi.CredUiFlags.ValidateUsername | WinApi.CredUiFlags.Persist,
                 UseOnScreenKeyboard = useOnScreenKEyboard,
                 Message = string.Format(Properties.Resources.LogonAsAdminSpecifyTheUserWithAdministratorRights, productName),
             };
