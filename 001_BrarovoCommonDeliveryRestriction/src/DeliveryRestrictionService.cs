@@ -207,11 +207,11 @@ namespace Brarovo.Common.DeliveryRestrictions {
 
             // True when the number lies outside the bounds; bounds are ignored for an unlimited
             // range. With start 10 and max 20, house 21 is outside.
-            bool yes = !isUnlimitedRange && (firstNumber < startingNumber || firstNumber > maxNumber);
+            bool isOutsideBounds = !isUnlimitedRange && (firstNumber < startingNumber || firstNumber > maxNumber);
 
             // Outside the bounds never matches. Inside, EVEN and ODD also test parity, and any
             // other type accepts the number.
-            return !yes &&
+            return !isOutsideBounds &&
                    ((type == HousesRangeType.EVEN && firstNumber % 2 == 0) ||
                     (type == HousesRangeType.ODD && firstNumber % 2 == 1) ||
                     (type != HousesRangeType.EVEN && type != HousesRangeType.ODD));
@@ -300,10 +300,10 @@ namespace Brarovo.Common.DeliveryRestrictions {
                 if (request.DeliveryRestrictions != null) {
                     // The time window is checked before the minimum sum, so a single item failing
                     // both reports the time reason.
-                    CheckConditionResult checkTimeAndSumResult = validator.FitToDate(request.DeliveryRestrictions, item, request.DeliveryDate, deliveryDuration);
-                    if (!checkTimeAndSumResult.Allow) {
+                    CheckConditionResult checkTimeResult = validator.FitToDate(request.DeliveryRestrictions, item, request.DeliveryDate, deliveryDuration);
+                    if (!checkTimeResult.Allow) {
                         if (oneLeft)
-                            return checkTimeAndSumResult;
+                            return checkTimeResult;
                         continue;
                     }
                 }
@@ -409,7 +409,7 @@ namespace Brarovo.Common.DeliveryRestrictions {
             }
             if (deliveryRestrictions.ZonesMode == DeliveryRestrictionsMode.MANUALLY_DEFINED && address != null) {
                 //Формируем список доступных зон доставки для данного адреса
-                var res = deliveryRestrictions.DeliveryZones.Where(dz => dz.Addresses.Any(a => {
+                var zoneNames = deliveryRestrictions.DeliveryZones.Where(dz => dz.Addresses.Any(a => {
                     var houses = a.Houses;
                     return a.StreetId == address.StreetId
                            && (string.IsNullOrWhiteSpace(a.Index)
@@ -421,7 +421,7 @@ namespace Brarovo.Common.DeliveryRestrictions {
 
                 // Restrictions are matched to zones by name, so a restriction whose Zone differs
                 // from the zone name never matches.
-                return deliveryRestrictions.Restrictions.Where(r => res.Contains(r.Zone)).ToArray();
+                return deliveryRestrictions.Restrictions.Where(r => zoneNames.Contains(r.Zone)).ToArray();
             }
             // Map mode, or manual mode without an address, goes on to geocoding.
             return null;

@@ -118,11 +118,11 @@ namespace Brarovo.Common.DeliveryRestrictions
             [NotNull] IDeliveryRestrictions restrictions,
             [CanBeNull] IDeliveryRestrictionItem item,
             decimal? checkedSum,
-            bool isCouriorDelivery,
+            bool isCourierDelivery,
             long deliveryDurationInMinutes)
         {
             // Minimum sum applies only to courier delivery with a known sum.
-            if (!checkedSum.HasValue || !isCouriorDelivery)
+            if (!checkedSum.HasValue || !isCourierDelivery)
             {
                 return CheckConditionResult.CreateAllow();
             }

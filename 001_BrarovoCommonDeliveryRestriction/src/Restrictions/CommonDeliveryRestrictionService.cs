@@ -61,16 +61,12 @@ namespace Brarovo.Common.DeliveryRestrictions.Restrictions
 
         public static CheckConditionResult CheckIfDeliveryAllowed(DeliveryCheckRestrictionsRequest request)
         {
-            var response = Instance.CheckIfDeliveryAllowed(request);
-
-            return response;
+            return Instance.CheckIfDeliveryAllowed(request);
         }
 
         public static DeliveryRestrictionsResponse GetAllowedRestrictions(DeliveryRestrictionsRequest request)
         {
-            var response = Instance.GetAllowedRestrictions(request);
-
-            return response;
+            return Instance.GetAllowedRestrictions(request);
         }
 
         public static bool HousesRangeIncludes(HousesRangeType type, System.Collections.Generic.IEnumerable<string> specificNumbers, bool isUnlimitedRange, int startingNumber, int maxNumber, string houseNumber)

@@ -18,7 +18,7 @@ namespace Brarovo.Common.DeliveryRestrictions.Restrictions
             return
                 $"{nameof(request.DeliveryId)} : {request.DeliveryId}, " +
                 $"{nameof(request.OrderId)} : {request.OrderId}, " +
-                $"{(nameof(request.DeliveryTerminalId))}: {request.DeliveryTerminalId}, " +
+                $"{nameof(request.DeliveryTerminalId)}: {request.DeliveryTerminalId}, " +
                 $"{nameof(request.DisableCheckRestrictions)}: {request.DisableCheckRestrictions}, " +
                 $"{nameof(request.OverrideTerminalDeliveryDurationInMinutes)}: {request.OverrideTerminalDeliveryDurationInMinutes}, " +
                 $"{nameof(request.IsCourierDelivery)}: {request.IsCourierDelivery}, " +
