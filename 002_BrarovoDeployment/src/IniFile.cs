@@ -134,9 +134,7 @@ namespace Brarovo.Deployment
                 // With a null default, a missing key yields 0 characters, and the value is then
                 // left as string.Empty, so a missing key and an empty value look the same.
                 int size = GetPrivateProfileString(section, key, null, pReturnedString, fileSize, FileName);
-                // size - 2 never equals size, so the second test always holds and only size > 0
-                // has any effect.
-                if (size > 0 && size != (size - 2))
+                if (size > 0)
                     returnValue = Marshal.PtrToStringAnsi(pReturnedString, size);
             }
             finally
@@ -160,7 +158,7 @@ namespace Brarovo.Deployment
             try
             {
                 int size = GetPrivateProfileString(null, null, null, pReturnedString, fileSize, FileName);
-                if (size > 0 && size != (size - 2))
+                if (size > 0)
                     sectionStrings = Marshal.PtrToStringAnsi(pReturnedString, size - 1);
             }
             finally
@@ -185,7 +183,7 @@ namespace Brarovo.Deployment
                 // A null key asks for every key name in the section, in the same null-separated
                 // form as the section list.
                 int size = GetPrivateProfileString(section, null, null, pReturnedString, fileSize, FileName);
-                if (size > 0 && size != (size - 2))
+                if (size > 0)
                     keyStrings = Marshal.PtrToStringAnsi(pReturnedString, size - 1);
             }
             finally
@@ -438,11 +436,11 @@ namespace Brarovo.Deployment
             /// </summary>
             public Section Add(string name)
             {
-                Section tempSec = new Section(name);
+                Section section = new Section(name);
                 // Throws ArgumentException when the name already exists, and ArgumentNullException
                 // for null.
-                Sections.Add(name, tempSec);
-                return tempSec;
+                Sections.Add(name, section);
+                return section;
             }
 
             /// <summary>

@@ -31,8 +31,8 @@ namespace Brarovo.Deployment
         private static class WellknownComponent
         {
             public static readonly ComponentDefinition Server = DefinePlainComponent(RmsComponentId.Server, "Server");
-            public static readonly ComponentDefinition Office = DefineExecutableComponent(RmsComponentId.BackOffice, "Office", "BackOffice.exe");
-            public static readonly ComponentDefinition Front = DefineExecutableComponent(RmsComponentId.Front, "Front.Net", "braratroFront.Net.exe");
+            public static readonly ComponentDefinition Office = DefineExecutableComponent(RmsComponentId.BackOffice, "Office", Constants.BackOfficeExecutableFileName);
+            public static readonly ComponentDefinition Front = DefineExecutableComponent(RmsComponentId.Front, "Front.Net", Constants.FrontExecutableFileName);
             /// <summary>
             /// Agent shares the Front.Net subfolder with Front, but has no executable.
             /// </summary>
@@ -42,7 +42,7 @@ namespace Brarovo.Deployment
             /// </summary>
             public static readonly ComponentDefinition FineReaderEngine = DefineExecutableComponent(
                 CommonComponentId.FineReaderEngine, UpgradeCodeGuid.FineReaderEngine, 
-                string.Empty, @"Software\Brarovo\FineReaderEngine", "Engine80LicenseManager.exe");
+                string.Empty, DeploymentRegistry.FineReaderEngineKey, "Engine80LicenseManager.exe");
 
             private static ComponentDefinition DefinePlainComponent(ProductComponentIdentity id, string subfolder)
             {
@@ -187,16 +187,16 @@ namespace Brarovo.Deployment
                 var component = Context.GetComponentDefinition(id);
                 // A null first argument reads the value from the product's own registry subkey,
                 // for example "FrontInstalled".
-                var instalationValue = GetProductRegistryValue(null, string.Format(DeploymentRegistry.InstalledValueNameFormat, id.Name));
+                var installationValue = GetProductRegistryValue(null, string.Format(DeploymentRegistry.InstalledValueNameFormat, id.Name));
                 
                 // The MSI fallback is used only when no registry value exists and the component
                 // has its own upgrade code, as FineReaderEngine does.
-                if (instalationValue == null && component.Metadata is Guid) {
-                    instalationValue = MsiApi.GetRelatedProducts((Guid) component.Metadata).Any()
+                if (installationValue == null && component.Metadata is Guid) {
+                    installationValue = MsiApi.GetRelatedProducts((Guid) component.Metadata).Any()
                         ? StringInstalledValue : null;   
                 }
 
-                var value = instalationValue != null ? instalationValue.ToString() : null;
+                var value = installationValue != null ? installationValue.ToString() : null;
                 // Only "Yes", in any letter case, counts as installed. Any other value, including
                 // an empty one, means not installed.
                 return !string.IsNullOrEmpty(value) && StringInstalledValue.Equals(value, StringComparison.InvariantCultureIgnoreCase);

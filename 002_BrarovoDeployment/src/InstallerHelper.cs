@@ -328,7 +328,7 @@ namespace Brarovo.Deployment
         private static string GetTempFolder(string subFolder)
         {
             // Creates the folder if absent. Throws if the temp path is not writable.
-            var path = Path.Combine(System.IO.Path.GetTempPath(), subFolder);
+            var path = Path.Combine(Path.GetTempPath(), subFolder);
             Directory.CreateDirectory(path);
             return path;
         }

@@ -121,13 +121,13 @@ namespace Brarovo.Deployment
             }
         }
 
-        private static UserCredentialsDialog CreateCredentialsDialog(bool useOnScreenKEyboard, string productName)
+        private static UserCredentialsDialog CreateCredentialsDialog(bool useOnScreenKeyboard, string productName)
         {
             // IncorrectPassword is set only after a failed try, so the first showing has no
             // wrong-password state.
             return new UserCredentialsDialog {
                 Flags = WinApi.CredUiFlags.Generic | WinApi.CredUiFlags.ValidateUsername | WinApi.CredUiFlags.Persist,
-                UseOnScreenKeyboard = useOnScreenKEyboard,
+                UseOnScreenKeyboard = useOnScreenKeyboard,
                 Message = string.Format(Properties.Resources.LogonAsAdminSpecifyTheUserWithAdministratorRights, productName),
             };
         }

@@ -172,7 +172,7 @@ namespace Brarovo.Deployment.Update
                 // Concurrent batches asking for the same cache path share one context, so a single
                 // loader task and progress source serve them all; the first caller's header values
                 // win.
-                return fileContextCache.GetOrAdd(key, tuple => new FileDownloadContext
+                return fileContextCache.GetOrAdd(key, cachePath => new FileDownloadContext
                 {
                     Uri = source,
                     Size = response.ContentLength,
@@ -258,7 +258,7 @@ namespace Brarovo.Deployment.Update
             {
                 var tasks = Files.Select(entry =>
                 {
-                    var result = Task.Run(async () =>
+                    return Task.Run(async () =>
                     {
                         var context = entry.Key;
                         var info = new FileInfo(entry.Value);
@@ -277,7 +277,7 @@ namespace Brarovo.Deployment.Update
                             }
                         }
 
-                        void OnCachedFileProgressChangedWhenFileExistsChanged(object sender, DownloadProgressInfo value)
+                        void OnCachedFileProgressChanged(object sender, DownloadProgressInfo value)
                         {
                             // While suspended, progress events are dropped rather than queued.
                             if (!suspendNotificationsEvent.IsSet)
@@ -340,7 +340,7 @@ namespace Brarovo.Deployment.Update
 
                             if (context.Progress is Progress<DownloadProgressInfo> report)
                             {
-                                report.ProgressChanged += OnCachedFileProgressChangedWhenFileExistsChanged;
+                                report.ProgressChanged += OnCachedFileProgressChanged;
                             }
                         }
 
@@ -362,9 +362,9 @@ namespace Brarovo.Deployment.Update
                             token.ThrowIfCancellationRequested();
 
                             localFilePath = await task
-                                .ContinueWith(_ =>
+                                .ContinueWith(loaderTask =>
                                 {
-                                    var cachedFilePath = _.GetAwaiter().GetResult();
+                                    var cachedFilePath = loaderTask.GetAwaiter().GetResult();
 
                                     // Completion is held back while notifications are suspended,
                                     // then a full-size report is sent.
@@ -396,42 +396,39 @@ namespace Brarovo.Deployment.Update
                         {
                             if (context.Progress is Progress<DownloadProgressInfo> reportInstance)
                             {
-                                reportInstance.ProgressChanged -= OnCachedFileProgressChangedWhenFileExistsChanged;
+                                reportInstance.ProgressChanged -= OnCachedFileProgressChanged;
                             }
                         }
 
                         token.ThrowIfCancellationRequested();
 
-                        var resultFile = info;
                         lock (context)
                         {
-                            Log.Info($"Finalizing download result: {resultFile.FullName}");
-                            Directory.CreateDirectory(resultFile.DirectoryName);
+                            Log.Info($"Finalizing download result: {info.FullName}");
+                            Directory.CreateDirectory(info.DirectoryName);
                             // The last consumer moves the cache file and later ones copy it;
                             // moving earlier would remove the file other batches still need.
                             if (context.CancelationEvent.Signal())
                             {
-                                FileEx.MoveWithProgress(localFilePath, resultFile.FullName, null, token);
+                                FileEx.MoveWithProgress(localFilePath, info.FullName, null, token);
                                 // After the move the loader points at the moved file, so later
                                 // batches copy from there instead of the emptied cache path.
-                                context.LoaderTask = Task.FromResult(resultFile.FullName);
+                                context.LoaderTask = Task.FromResult(info.FullName);
                                 // Reset restores the count to one for the new completed loader.
                                 context.CancelationEvent.Reset(1);
                             }
                             else
                             {
-                                FileEx.CopyWithProgress(localFilePath, resultFile.FullName, null, token);
+                                FileEx.CopyWithProgress(localFilePath, info.FullName, null, token);
                             }
 
-                            File.SetLastWriteTime(resultFile.FullName, context.LastModified);
+                            File.SetLastWriteTime(info.FullName, context.LastModified);
                         }
 
-                        Log.Info($"Complete downloading file: {resultFile.FullName}");
+                        Log.Info($"Complete downloading file: {info.FullName}");
 
-                        return resultFile.FullName;
+                        return info.FullName;
                     });
-
-                    return result;
                 });
 
                 return await Task.WhenAll(tasks);
@@ -452,9 +449,9 @@ namespace Brarovo.Deployment.Update
                     // the HTTP download; the wait fires once.
                     var registration = ThreadPool.RegisterWaitForSingleObject(
                         context.CancelationEvent.WaitHandle, 
-                        (state, @out) => ((CancellationTokenSource) state).Cancel(), 
+                        (state, timedOut) => ((CancellationTokenSource) state).Cancel(), 
                         cts, 
-                        -1, 
+                        Timeout.Infinite, 
                         true);
                     try
                     {

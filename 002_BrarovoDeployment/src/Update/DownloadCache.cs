@@ -52,8 +52,7 @@ namespace Brarovo.Deployment.Update
             var info = new FileInfo(names.File);
             // A missing or unparsable length leaves zero after TryParse, so any existing file then
             // counts as too large.
-            var contentLength = -1L;
-            long.TryParse(headers[HttpResponseHeader.ContentLength], out contentLength);
+            long.TryParse(headers[HttpResponseHeader.ContentLength], out var contentLength);
 
             // Files longer than the server length, or from servers without byte-range support,
             // cannot be resumed and are removed.

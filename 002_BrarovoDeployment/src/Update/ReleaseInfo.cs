@@ -29,10 +29,9 @@ namespace Brarovo.Deployment.Update
 				throw new ArgumentNullException("content");
 			}
 
-			Version ver;
 			return new ReleaseInfo
 			       {
-							 Version = Version.TryParse(version, out ver) ? ver : new Version(),
+							 Version = Version.TryParse(version, out var ver) ? ver : new Version(),
 							 Size = size,
 							 Content = content.ToDictionary(tuple => tuple.source, tuple => tuple.targetPath),
 							 EntryValidator = validator ?? ((source, target) => true)

@@ -59,7 +59,7 @@ namespace Brarovo.Deployment.Update
 				{
 					ReleaseInfo.Create(appVersion, 0,
 					                   MapLayoutFromUris(map.Keys)
-						                 .Select(tuple => (tuple.uri, tuple.localPath, map.TryGetValue(tuple.uri, out var id) ? id : null)))
+						                 .Select(tuple => (tuple.uri, tuple.localPath, map.TryGetValue(tuple.uri, out var checksum) ? checksum : null)))
 				};
 			}
 			catch (Exception ex)

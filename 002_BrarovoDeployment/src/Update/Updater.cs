@@ -72,9 +72,9 @@ namespace Brarovo.Deployment.Update {
         // restart parameters passed to the installer, by update initiator
         private readonly Dictionary<RmsComponentType, string> ComponentRestartParameter = new Dictionary<RmsComponentType, string> {
             { RmsComponentType.Unknown, string.Empty },
-            { RmsComponentType.Agent, "RESTART_AGENT=TRUE" },
-            { RmsComponentType.Front, "RESTART_FRONT=TRUE" },
-            { RmsComponentType.Office, "RESTART_OFFICE=TRUE" }
+            { RmsComponentType.Agent, RestartAgentParameter },
+            { RmsComponentType.Front, RestartFrontParameter },
+            { RmsComponentType.Office, RestartOfficeParameter }
         };
 
         private const string InstallerAutoUpdateParametersFormat = "/passive UPDATE_SERVER={0} {1}";
